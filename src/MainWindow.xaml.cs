@@ -138,15 +138,15 @@ public partial class MainWindow : Window
             _isMissingWebView2 = false;
 
             // Isolate user data folder in standard AppData to avoid permission issues in protected Program Files
-            string userProfilePath = Path.Combine(
+            string userDataFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "JuwishPro", "Client", "WebView2");
 
-            Directory.CreateDirectory(userProfilePath);
+            Directory.CreateDirectory(userDataFolder);
 
             // The environment and the control share this folder, so cookies and sign-in state
             // persist between runs.
-            var environment = await CoreWebView2Environment.CreateAsync(null, userProfilePath);
+            var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
             await webView.EnsureCoreWebView2Async(environment);
 
             var settings = webView.CoreWebView2.Settings;
